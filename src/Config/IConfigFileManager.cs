@@ -1,0 +1,7 @@
+namespace Utilities.Config
+{
+  public interface IConfigFileManager
+  {
+    void Update(object toObject, string file = null);
+  }
+}

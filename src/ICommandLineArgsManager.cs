@@ -1,0 +1,7 @@
+namespace Utilities
+{
+  public interface ICommandLineArgsManager
+  {
+    void Map(string[] args, object toObject);
+  }
+}
