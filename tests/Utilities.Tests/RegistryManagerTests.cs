@@ -1,4 +1,6 @@
 using System;
+using System.ComponentModel;
+using System.IO;
 using Microsoft.Win32;
 using Xunit;
 
@@ -65,6 +67,17 @@ namespace Utilities.Tests
             Assert.Equal((@"HKLM\Software\App", "Version"), (key, value));
             Assert.Throws<ArgumentException>(() => _registry.NormalizeKeyName(@"HKXX\Software"));
             Assert.Throws<ArgumentException>(() => _registry.GetValue("HKLM", "Name"));
+        }
+
+        [Fact]
+        public void LoadAndUnload_MountAnExistingHiveFile()
+        {
+            var hive = Path.GetTempFileName();
+
+            Assert.Equal(@"HKU\OfflineUser", RegistryManager.Load(hive, @"HKU\OfflineUser"));
+            Assert.Equal(0, RegistryManager.Unload(@"HKU\OfflineUser"));
+            var ex = Assert.Throws<FileNotFoundException>(() => RegistryManager.Load(hive + ".missing", @"HKU\OfflineUser"));
+            Assert.Equal(new Win32Exception(2).Message, ex.Message);
         }
     }
 }
