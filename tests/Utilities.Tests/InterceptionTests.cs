@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Ninject;
-using Utilities.Interception;
 using Utilities.Interfaces;
 using Utilities.Logging;
 using Xunit;
@@ -59,16 +58,14 @@ namespace Utilities.Tests
 
     public class InterceptionTests
     {
-        private readonly StandardKernel _kernel = new StandardKernel(new DynamicProxyV2Module());
+        private readonly StandardKernel _kernel = TestEnvironment.CreateKernel();
         private readonly LogReader _log;
 
         public InterceptionTests()
         {
-            _kernel.Bind<ILogManager>().To<LogManager>().InSingletonScope();
             _kernel.Bind<ILogInterceptor>().To<LogInterceptor>();
             _kernel.Bind<IWorker>().To<Worker>();
             _kernel.Bind<ITwice>().To<Doubler>();
-            _kernel.Get<ILogManager>().SetLogLevel("Debug");
             _log = new LogReader(_kernel.Get<ILogManager>());
         }
 

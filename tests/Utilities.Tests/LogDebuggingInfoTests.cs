@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using Ninject;
-using Utilities.Interception;
 using Utilities.Interfaces;
-using Utilities.Logging;
 using Xunit;
 
 namespace Utilities.Tests
@@ -30,14 +28,12 @@ namespace Utilities.Tests
             }
         }
 
-        private readonly StandardKernel _kernel = new StandardKernel(new DynamicProxyV2Module());
+        private readonly StandardKernel _kernel = TestEnvironment.CreateKernel();
         private readonly LogReader _log;
 
         public LogDebuggingInfoTests()
         {
-            _kernel.Bind<ILogManager>().To<LogManager>().InSingletonScope();
             _kernel.Bind<ILogDebuggingInfo>().To<LogDebuggingInfo>();
-            _kernel.Get<ILogManager>().SetLogLevel("Debug");
             _log = new LogReader(_kernel.Get<ILogManager>());
         }
 

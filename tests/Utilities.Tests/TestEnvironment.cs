@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using Ninject;
+using Utilities.Interception;
+using Utilities.Interfaces;
+using Utilities.Logging;
 using Xunit;
 
 // The tests share one log file and one registry store, so they run one at a time.
@@ -18,6 +22,18 @@ namespace Utilities.Tests
 
         public static void UseTestRegistry()
         {
+        }
+
+        /// <summary>
+        /// A kernel with [Log] interception and one LogManager, as a program composes them, that
+        /// writes every level.
+        /// </summary>
+        public static StandardKernel CreateKernel()
+        {
+            var kernel = new StandardKernel(new DynamicProxyV2Module());
+            kernel.Bind<ILogManager>().To<LogManager>().InSingletonScope();
+            kernel.Get<ILogManager>().SetLogLevel("Debug");
+            return kernel;
         }
     }
 }
