@@ -53,9 +53,11 @@ namespace Utilities
                 process.Start();
 
                 // Both streams are read to their end before waiting, so the output is complete
-                // when the exit code is read.
+                // when the exit code is read. Standard error is read in the background meanwhile,
+                // so a program that fills one pipe while it holds the other open does not block.
+                var stdErrTask = process.StandardError.ReadToEndAsync();
                 var stdOut = process.StandardOutput.ReadToEnd();
-                var stdErrOut = process.StandardError.ReadToEnd();
+                var stdErrOut = stdErrTask.Result;
 
                 process.WaitForExit();
                 var exitCode = process.ExitCode;
@@ -81,8 +83,9 @@ namespace Utilities
 
         /// <summary>
         /// A timeout of zero or less means no limit; a positive timeout in milliseconds only bounds
-        /// the wait that follows the stream reads. With throwOnStandardError, any non-whitespace
-        /// standard error text is thrown as an Exception, even when the exit code is zero.
+        /// the wait that follows the stream reads, and a program still running then is left running
+        /// and -1 is returned. With throwOnStandardError, any non-whitespace standard error text is
+        /// thrown as an Exception, even when the exit code is zero.
         /// </summary>
         public int Run(string file, string args, int timeout = 0, bool throwOnStandardError = false)
         {
@@ -106,8 +109,11 @@ namespace Utilities
                 process.StartInfo.Arguments = args;
                 process.Start();
 
+                // As in RunDebug, standard error is read in the background while standard output
+                // is read here.
+                var stdErrTask = process.StandardError.ReadToEndAsync();
                 var stdOut = process.StandardOutput.ReadToEnd();
-                stdErrOut = process.StandardError.ReadToEnd();
+                stdErrOut = stdErrTask.Result;
 
                 if (timeout > 0)
                 {
@@ -128,7 +134,7 @@ namespace Utilities
                     // as 30.
                     _logManager.WriteWarning($"Process '{file}' has timed out after {TimeSpan.FromMilliseconds(timeout).TotalSeconds} seconds.");
                 }
-                exitCode = process.ExitCode;
+                exitCode = process.HasExited ? process.ExitCode : -1;
 
                 _logManager.WriteDebug($"{className} StandardOutput: {stdOut}");
                 _logManager.WriteDebug($"{className} StandardError: {stdErrOut}");
@@ -152,8 +158,9 @@ namespace Utilities
         }
 
         /// <summary>
-        /// Returns as soon as the process has started, without waiting for it or reading the
-        /// redirected streams; only failures to start are logged and rethrown.
+        /// Returns as soon as the process has started, without waiting for it; the redirected
+        /// streams are read and dropped in the background, so a full pipe never stops the program.
+        /// Only failures to start are logged and rethrown.
         /// </summary>
         public void RunAsync(string file, string args)
         {
@@ -173,7 +180,8 @@ namespace Utilities
                     }
                 };
                 process.Start();
-
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
             }
             catch (Exception ex)
             {
@@ -236,12 +244,14 @@ namespace Utilities
             }
 
             // If the token is cancelled after the check above, the callback runs at once on
-            // registration and kills the process that has just started.
-            cancellationToken.Register(() =>
+            // registration and kills the process that has just started. The registration is
+            // released when the task completes, so a long-lived token does not keep the process.
+            var registration = cancellationToken.Register(() =>
             {
                 if (!process.HasExited)
                     process.Kill();
             });
+            taskCS.Task.ContinueWith(task => registration.Dispose());
 
             return taskCS.Task;
         }

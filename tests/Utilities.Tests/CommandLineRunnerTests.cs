@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Utilities.Logging;
@@ -37,6 +38,7 @@ namespace Utilities.Tests
             Assert.Equal("err\n", _runner.RunDebug("sh", "-c \"echo out; echo err >&2\""));
             Assert.StartsWith("Exception executing CommandLineRunner.", _runner.RunDebug("/no/such/program", ""));
             Assert.Contains("Info    CommandLineRunner StandardOutput: out {x}", log.Text);
+            Assert.True(Task.Run(() => _runner.RunDebug("sh", "-c \"yes | head -c 100000 >&2; echo out\"")).Wait(10000));
         }
 
         [Fact]
@@ -46,6 +48,7 @@ namespace Utilities.Tests
             Assert.Equal(0, _runner.Run("sh", "-c \"echo err >&2\""));
             var ex = Assert.Throws<Exception>(() => _runner.Run("sh", "-c \"echo err >&2\"", throwOnStandardError: true));
             Assert.Equal("err\n", ex.Message);
+            Assert.True(Task.Run(() => _runner.Run("sh", "-c \"yes | head -c 100000 >&2; echo out\"")).Wait(10000));
         }
 
         [Fact]
@@ -53,19 +56,25 @@ namespace Utilities.Tests
         {
             var log = new LogReader(_logManager);
 
-            Record.Exception(() => _runner.Run("sh", "-c \"exec >&- 2>&-; sleep 2\"", 100));
+            _runner.Run("sh", "-c \"exec >&- 2>&-; sleep 2\"", 100);
 
             Assert.Contains("Warning Process 'sh' has timed out after 0.1 seconds.", log.Text);
         }
 
         [Fact]
-        public void RunAsync_ReturnsBeforeTheProgramEnds()
+        public void RunAsync_ReturnsBeforeTheProgramEndsAndLetsItWrite()
         {
             var stopwatch = Stopwatch.StartNew();
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
             _runner.RunAsync("sleep", "3");
+            _runner.RunAsync("sh", $"-c \"yes | head -n 100000 && yes | head -n 100000 >&2 && touch '{file}'\"");
 
             Assert.True(stopwatch.ElapsedMilliseconds < 2000);
+            for (var i = 0; i < 100 && !File.Exists(file); i++)
+                Thread.Sleep(100);
+            Assert.True(File.Exists(file));
+            File.Delete(file);
         }
 
         [Fact]
