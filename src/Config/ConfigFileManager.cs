@@ -32,12 +32,12 @@ namespace Utilities.Config
 
     public string GetLogLevel()
     {
-      return Load().LogLevel;
+      return Load()?.LogLevel;
     }
 
     public string GetLogPath()
     {
-      return Load().LogPath;
+      return Load()?.LogPath;
     }
 
     public ConfigFile Load(string file = null)

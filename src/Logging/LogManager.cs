@@ -1,8 +1,9 @@
 /*
  * Appends log lines to Utilities.log in LogDirectory. The level and the folder come from the config
- * file beside Utilities.dll; a relative LogPath is taken from that folder too. Each line holds the
- * time, the level and an indent of Depth steps before the message, and only the levels up to and
- * including the one set are written.
+ * file beside Utilities.dll; a relative LogPath is taken from that folder too, and without the file
+ * the level is Info and the folder is that one. Each line holds the time, the level and an indent
+ * of Depth steps before the message, and only the levels up to and including the one set are
+ * written.
  */
 using System;
 using System.IO;
@@ -27,7 +28,7 @@ namespace Utilities.Logging
             var configFileManager = new ConfigFileManager();
             SetLogLevel(configFileManager.GetLogLevel());
             var directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            LogDirectory = Path.Combine(directory, configFileManager.GetLogPath());
+            LogDirectory = Path.Combine(directory, configFileManager.GetLogPath() ?? string.Empty);
         }
 
         public string LogLevelAsString => LogLevel.ToString();

@@ -1,5 +1,7 @@
 using System.IO;
 using Utilities.Config;
+using Utilities.Interfaces;
+using Utilities.Logging;
 using Xunit;
 
 namespace Utilities.Tests
@@ -28,6 +30,27 @@ namespace Utilities.Tests
             Assert.Equal(("logs", "kept"), (target.logpath, target.LegacyMode));
             Assert.False(File.Exists(file));
             Assert.Null(manager.Load(file));
+        }
+
+        [Fact]
+        public void WithoutTheConfigFile_TheLogSettingsAreEmpty()
+        {
+            var directory = Path.GetDirectoryName(typeof(ConfigFileManager).Assembly.Location);
+            var file = Path.Combine(directory, "CompactVHD.Common.config");
+            File.Move(file, file + ".away");
+            try
+            {
+                var manager = new ConfigFileManager();
+                var logManager = new LogManager();
+
+                Assert.Null(manager.GetLogLevel());
+                Assert.Null(manager.GetLogPath());
+                Assert.Equal((LogLevel.Info, directory), (logManager.LogLevel, logManager.LogDirectory));
+            }
+            finally
+            {
+                File.Move(file + ".away", file);
+            }
         }
     }
 }
