@@ -83,7 +83,6 @@ namespace Utilities.Interception
                 return;
 
             var wrapper = new DynamicProxyV2Wrapper(base.Kernel, context, reference.Instance);
-            var contextServiceType = context.Request.Service;
             // A class proxy is a subclass whose base constructor must run, so arguments are
             // gathered for the first public constructor of the concrete type; First throws if
             // there is none.
@@ -125,9 +124,9 @@ namespace Utilities.Interception
                 args.Add(val);
             }
 
-            // For an interface binding the concrete type is subclassed, for a class binding the
-            // requested class; only virtual members reach the wrapper.
-            var proxiedType = contextServiceType.IsInterface ? reference.Instance.GetType() : contextServiceType;
+            // The concrete type is subclassed, for a class binding as for an interface binding, so
+            // the proxy runs the implementation's bodies; only virtual members reach the wrapper.
+            var proxiedType = reference.Instance.GetType();
 
             // Callers receive the proxy, while the wrapper keeps the original instance as its
             // target.
@@ -218,32 +217,34 @@ namespace Utilities.Interception
                 // value is copied back for the original caller.
                 var request = this.CreateRequest(castleInvocation);
                 var ninjectInvocation = this.CreateInvocation(request);
-                ninjectInvocation.Proceed();
-                castleInvocation.ReturnValue = ninjectInvocation.ReturnValue;
-
-                // Injected property accessors run on the original instance and never re-enter, so
-                // the marker they set is cleared here instead.
-                if (IsInjectedProperty(request))
+                try
                 {
+                    ninjectInvocation.Proceed();
+                    castleInvocation.ReturnValue = ninjectInvocation.ReturnValue;
+                }
+                finally
+                {
+                    // Injected property accessors run on the original instance and never re-enter,
+                    // nor does a call whose interceptor throws or returns without proceeding, so
+                    // the marker they set is cleared here instead.
                     InvocationTargetTypeName = null;
                     InvocationMethodName = null;
                 }
-
             }
         }
 
         /// <summary>
-        /// True when the method is a get_ or set_ accessor and the property named after that
+        /// True when the method is a get_ or set_ accessor and a property named after that
         /// four-character prefix, looked up on the target type, carries InjectAttribute directly or
-        /// by inheritance.
+        /// by inheritance. There may be none of that name, or several where one hides another.
         /// </summary>
         private bool IsInjectedProperty(Ninject.Extensions.Interception.Request.IProxyRequest request)
         {
             return (request.Method.Name.StartsWith("get_", StringComparison.InvariantCultureIgnoreCase) ||
                     request.Method.Name.StartsWith("set_", StringComparison.InvariantCultureIgnoreCase)) &&
-                   request.Target.GetType().GetProperty(request.Method.Name.Substring(4))
-                       .GetCustomAttributes(typeof (InjectAttribute), true)
-                       .Length > 0;
+                   request.Target.GetType().GetProperties()
+                       .Where(x => x.Name == request.Method.Name.Substring(4))
+                       .Any(x => x.GetCustomAttributes(typeof (InjectAttribute), true).Length > 0);
         }
 
         private Ninject.Extensions.Interception.Request.IProxyRequest CreateRequest(global::Castle.DynamicProxy.IInvocation castleInvocation)

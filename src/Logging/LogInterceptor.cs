@@ -4,7 +4,8 @@
  * After it, OnFinally stops the stopwatch, lowers Depth and writes a Stop line. Depending on
  * EatException, an exception is either logged and swallowed or recorded and rethrown. All output
  * except errors goes through WriteMessage at the configured Level, and the stopwatch and exception
- * flag are instance fields shared by every call this interceptor handles.
+ * flag are instance fields shared by every call this interceptor handles: each call restarts the
+ * stopwatch, and OnFinally clears the flag once it has skipped the Stop line.
  */
 using System;
 using System.Diagnostics;
@@ -116,7 +117,7 @@ namespace Utilities.Logging
             // nested calls are written one level deeper.
             _logManager.Depth++;
 
-            _stopwatch.Start();
+            _stopwatch.Restart();
 
             if (Args)
             {
@@ -143,7 +144,10 @@ namespace Utilities.Logging
             // With EntryOnly only the "Type.Method..." entry line appears; with Timed the Stop
             // line ends with the stopwatch's Elapsed TimeSpan.
             if (EntryOnly || _nonEatenExceptionRaised)
+            {
+                _nonEatenExceptionRaised = false;
                 return;
+            }
 
             if (Timed)
             {

@@ -1,6 +1,10 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Ninject;
+using Ninject.Extensions.Interception;
+using Ninject.Extensions.Interception.Attributes;
+using Ninject.Extensions.Interception.Request;
 using Utilities.Interfaces;
 using Utilities.Logging;
 using Xunit;
@@ -54,6 +58,41 @@ namespace Utilities.Tests
     public class Doubler : ITwice
     {
         public virtual int Twice(int value) => 2 * value;
+        public object Name => "doubler";
+    }
+
+    public class Quadrupler : Doubler
+    {
+        public override int Twice(int value) => 2 * base.Twice(value);
+        public new virtual string Name => "quadrupler";
+    }
+
+    [Log]
+    public class Sleeper
+    {
+        public virtual void Sleep(int milliseconds) => Thread.Sleep(milliseconds);
+        public virtual void Fail() => throw new InvalidOperationException();
+    }
+
+    /// <summary>
+    /// Refuses every call before it reaches the method, as a guard does.
+    /// </summary>
+    public class RefuseAttribute : InterceptAttribute
+    {
+        public override IInterceptor CreateInterceptor(IProxyRequest request) => new Refuser();
+
+        private class Refuser : IInterceptor
+        {
+            public void Intercept(IInvocation invocation) => throw new UnauthorizedAccessException();
+        }
+    }
+
+    public class Guarded
+    {
+        [Refuse]
+        public virtual void Open()
+        {
+        }
     }
 
     public class InterceptionTests
@@ -118,6 +157,37 @@ namespace Utilities.Tests
             Assert.Equal(8, _kernel.Get<ITwice>().Twice(4));
 
             Assert.Equal(new[] { "Debug   Start Doubler.Twice", "Debug   Stop Doubler.Twice" }, _log.Lines);
+        }
+
+        [Fact]
+        public void ASharedInterceptor_TimesAndClosesEachCallOnItsOwn()
+        {
+            _kernel.Rebind<ILogInterceptor>().To<LogInterceptor>().InSingletonScope();
+            var sleeper = _kernel.Get<Sleeper>();
+
+            sleeper.Sleep(300);
+            Assert.Throws<InvalidOperationException>(() => sleeper.Fail());
+            sleeper.Sleep(0);
+
+            Assert.StartsWith("Debug   Stop Sleeper.Sleep 00:00:00.0", _log.Lines.Last());
+        }
+
+        [Fact]
+        public void ADerivedClass_IsProxiedWithItsOwnMembers()
+        {
+            _kernel.Bind<Doubler>().To<Quadrupler>();
+
+            Assert.Equal(16, _kernel.Get<Doubler>().Twice(4));
+            Assert.Equal("quadrupler", _kernel.Get<Quadrupler>().Name);
+        }
+
+        [Fact]
+        public void AnInterceptorThatThrows_StillGuardsTheNextCall()
+        {
+            var guarded = _kernel.Get<Guarded>();
+
+            Assert.Throws<UnauthorizedAccessException>(() => guarded.Open());
+            Assert.Throws<UnauthorizedAccessException>(() => guarded.Open());
         }
     }
 }
