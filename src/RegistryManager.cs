@@ -373,10 +373,12 @@ namespace Utilities
                 // CreateSubKey opens the key if it exists and otherwise creates every missing
                 // level of the path, so an absent key does not stop the write. The value is stored
                 // with the caller's kind, and RegistryKey.SetValue throws if the value does not
-                // fit that kind.
-                var key = rootKey.CreateSubKey(StripHive(keyName), RegistryKeyPermissionCheck.ReadWriteSubTree);
-                if (key != null)
-                    key.SetValue(valueName, value, valueKind);
+                // fit that kind. The key is disposed after the write.
+                using (var key = rootKey.CreateSubKey(StripHive(keyName), RegistryKeyPermissionCheck.ReadWriteSubTree))
+                {
+                    if (key != null)
+                        key.SetValue(valueName, value, valueKind);
+                }
             }
         }
 
