@@ -92,10 +92,9 @@ namespace Utilities.Interception
             var args = new List<object>();
             foreach (var parameterInfo in constructorParameterInfoList)
             {
-                var parameterInfoFromloop = parameterInfo;
                 var arg =
                     constructorArguments.FirstOrDefault(
-                        x => x.Name == parameterInfoFromloop.Name);
+                        x => x.Name == parameterInfo.Name);
 
                 // An explicit ConstructorArgument with the same parameter name takes priority, and
                 // its value is resolved for this context.
@@ -258,11 +257,11 @@ namespace Utilities.Interception
         {
             // The value passed as onProxy is true for every call except injected property
             // accessors.
-            var invocationOnReal = !IsInjectedProperty(request);
+            var invocationOnProxy = !IsInjectedProperty(request);
             var components = request.Context.Kernel.Components;
             var interceptors = components.Get<Ninject.Extensions.Interception.Registry.IAdviceRegistry>().GetInterceptors(request);
             var injector = components.Get<Ninject.Extensions.Interception.Injection.IInjectorFactory>().GetInjector(request.Method);
-            return new InvocationOn(request, injector, interceptors, invocationOnReal);
+            return new InvocationOn(request, injector, interceptors, invocationOnProxy);
         }
     }
 
