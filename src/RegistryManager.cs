@@ -116,7 +116,7 @@ namespace Utilities
         {
             // Defaults to the 64-bit view; only SetValue passes a caller's choice through, and
             // every other method here works in the 64-bit view.
-            var hiveName = use64BitRegistry ? RegistryView.Registry64 : RegistryView.Registry32;
+            var registryView = use64BitRegistry ? RegistryView.Registry64 : RegistryView.Registry32;
 
 
             RegistryKey root;
@@ -125,23 +125,23 @@ namespace Utilities
             var upperKeyName = keyName.ToUpperInvariant();
             if (upperKeyName.StartsWith(HKeyClassesRoot) || upperKeyName.StartsWith(HKeyClassesRootShort))
             {
-                root = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, hiveName);
+                root = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, registryView);
             }
             else if (upperKeyName.StartsWith(HKeyCurrentUser) || upperKeyName.StartsWith(HKeyCurrentUserShort))
             {
-                root = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, hiveName);
+                root = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, registryView);
             }
             else if (upperKeyName.StartsWith(HKeyLocalMachine) || upperKeyName.StartsWith(HKeyLocalMachineShort))
             {
-                root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, hiveName);
+                root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
             }
             else if (upperKeyName.StartsWith(HKeyUsers) || upperKeyName.StartsWith(HKeyUsersShort))
             {
-                root = RegistryKey.OpenBaseKey(RegistryHive.Users, hiveName);
+                root = RegistryKey.OpenBaseKey(RegistryHive.Users, registryView);
             }
             else if (upperKeyName.StartsWith(HKeyCurrentConfig) || upperKeyName.StartsWith(HKeyCurrentConfigShort))
             {
-                root = RegistryKey.OpenBaseKey(RegistryHive.CurrentConfig, hiveName);
+                root = RegistryKey.OpenBaseKey(RegistryHive.CurrentConfig, registryView);
             }
             else
             {
@@ -488,33 +488,32 @@ namespace Utilities
 
         /// <summary>
         /// Looks up the LUIDs of the restore and backup privileges and packs each into its own
-        /// one-entry TOKEN_PRIVILEGES; tpPrevious carries the backup one. It then opens the current
-        /// process token with adjust and query access and enables both privileges with two
-        /// AdjustTokenPrivileges calls. The static flag is set last, so later calls in the process
-        /// skip this step.
+        /// one-entry TOKEN_PRIVILEGES. It then opens the current process token with adjust and
+        /// query access and enables both privileges with two AdjustTokenPrivileges calls. The
+        /// static flag is set last, so later calls in the process skip this step.
         /// </summary>
         static void GetPrivileges()
         {
             Int32 tokenhandle = 0;
-            TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES();
-            TOKEN_PRIVILEGES tpPrevious = new TOKEN_PRIVILEGES();
-            LUID luid = new LUID();
+            TOKEN_PRIVILEGES tpRestore = new TOKEN_PRIVILEGES();
+            TOKEN_PRIVILEGES tpBackup = new TOKEN_PRIVILEGES();
+            LUID luidRestore = new LUID();
             LUID luidBackup = new LUID();
 
-            LookupPrivilegeValue(null, SE_RESTORE_NAME, ref luid);
-            tp.PrivilegeCount = 1;
-            tp.Attributes = SE_PRIVILEGE_ENABLED;
-            tp.Luid = luid;
+            LookupPrivilegeValue(null, SE_RESTORE_NAME, ref luidRestore);
+            tpRestore.PrivilegeCount = 1;
+            tpRestore.Attributes = SE_PRIVILEGE_ENABLED;
+            tpRestore.Luid = luidRestore;
 
             LookupPrivilegeValue(null, SE_BACKUP_NAME, ref luidBackup);
-            tpPrevious.PrivilegeCount = 1;
-            tpPrevious.Attributes = SE_PRIVILEGE_ENABLED;
-            tpPrevious.Luid = luidBackup;
+            tpBackup.PrivilegeCount = 1;
+            tpBackup.Attributes = SE_PRIVILEGE_ENABLED;
+            tpBackup.Luid = luidBackup;
 
             OpenProcessToken(GetCurrentProcess(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref tokenhandle);
 
-            AdjustTokenPrivileges(tokenhandle, 0, ref tp, 1024, 0, 0);
-            AdjustTokenPrivileges(tokenhandle, 0, ref tpPrevious, 1024, 0, 0);
+            AdjustTokenPrivileges(tokenhandle, 0, ref tpRestore, 1024, 0, 0);
+            AdjustTokenPrivileges(tokenhandle, 0, ref tpBackup, 1024, 0, 0);
 
             _gotPrivileges = true;
         }
