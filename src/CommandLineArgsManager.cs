@@ -46,10 +46,9 @@ namespace Utilities
                         prevPropertyInfo.SetValue(toObject, true, null);
 
                     }
-                    string find = arg;
                     // An unknown switch leaves this null, so its value is skipped; for example,
                     // ["/Verbose", "/Count", "5"] sets Verbose to true and Count to 5.
-                    prevPropertyInfo = properties.FirstOrDefault(propertyInfo => propertyInfo.Name.ToLowerInvariant() == find.Remove(0, 1).ToLowerInvariant());
+                    prevPropertyInfo = properties.FirstOrDefault(propertyInfo => propertyInfo.Name.ToLowerInvariant() == arg.Remove(0, 1).ToLowerInvariant());
                     continue;
                 }
 

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
-using Utilities.Config;
 using Utilities.Interfaces;
 
 namespace Utilities.Config
@@ -107,8 +106,8 @@ namespace Utilities.Config
       if (_logManager != null)
         _logManager.WriteDebug($"ConfigFileManager.Map begin");
 
-      PropertyInfo[] lFromConfigPropertyInfos = fromConfig.GetType().GetProperties(System.Reflection.BindingFlags.Public | BindingFlags.Instance);
-      PropertyInfo[] lToObjectPropertyInfos = toObject.GetType().GetProperties(System.Reflection.BindingFlags.Public | BindingFlags.Instance);
+      PropertyInfo[] lFromConfigPropertyInfos = fromConfig.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance);
+      PropertyInfo[] lToObjectPropertyInfos = toObject.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance);
 
       foreach (PropertyInfo lFromConfigPropertyInfo in lFromConfigPropertyInfos)
       {

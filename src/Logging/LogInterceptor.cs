@@ -163,7 +163,7 @@ namespace Utilities.Logging
         private void LogArguments(IInvocation invocation)
         {
             var parameterNames = invocation.Request.Method.GetParameters().Select(parameterInfo => parameterInfo.Name).ToList();
-            var parameterValues = ((object[]) invocation.Request.Arguments).Select(arg => arg == null ? @"<null>" : arg.ToString()).ToList();
+            var parameterValues = invocation.Request.Arguments.Select(arg => arg == null ? @"<null>" : arg.ToString()).ToList();
 
             if (parameterValues.Count == 0)
                 return;
