@@ -116,10 +116,10 @@ namespace Utilities
                 // line alone can cause fifteen.
                 if (OsVersion != OsVersionType.Win10 && OsVersion != OsVersionType.Win2016 && OsVersion != OsVersionType.Win2019)
                 {
-                    var currentVersiom = registryManager.GetValue(RegistryKeyName, CurrentVersionRegistryValueName);
+                    var currentVersion = registryManager.GetValue(RegistryKeyName, CurrentVersionRegistryValueName);
                     var servicePack = registryManager.GetValue(RegistryKeyName, "CSDVersion");
 
-                    return $"{(os64Bit ? "64 bit" : "32 bit")} {operatingSystemName} Version {currentVersiom} (Build {currentBuildNumber}{(string.IsNullOrEmpty(servicePack) ? "" : ": " + servicePack)})";
+                    return $"{(os64Bit ? "64 bit" : "32 bit")} {operatingSystemName} Version {currentVersion} (Build {currentBuildNumber}{(string.IsNullOrEmpty(servicePack) ? "" : ": " + servicePack)})";
                 }
 
                 var currentMajorVersionNumber = registryManager.GetValue(RegistryKeyName, CurrentMajorVersionNumberRegistryValueName);
